@@ -95,6 +95,20 @@ public sealed class CloudApiClient
         }
     }
 
+    /// <summary>
+    /// Google's refresh errors that mean the sign-in is gone; the message may carry a detail after
+    /// the code ("INVALID_REFRESH_TOKEN : …").
+    /// </summary>
+    private static readonly string[] InvalidCredentialErrors =
+    [
+        "TOKEN_EXPIRED", "USER_DISABLED", "USER_NOT_FOUND", "INVALID_REFRESH_TOKEN",
+        "PROJECT_NOT_FOUND", "INVALID_GRANT_TYPE", "MISSING_REFRESH_TOKEN",
+    ];
+
+    /// <summary>True for a token endpoint error that no retry can mend: sign in again.</summary>
+    public static bool IsInvalidCredential(string? error) =>
+        error is not null && InvalidCredentialErrors.Any(code => error.StartsWith(code, StringComparison.OrdinalIgnoreCase));
+
     private Task<HttpResponseMessage> SendOnceAsync(CloudConfig config, HttpMethod method, string path,
         string? jsonBody, string idToken, CancellationToken cancellationToken)
     {

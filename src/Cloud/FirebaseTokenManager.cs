@@ -340,7 +340,7 @@ public sealed class FirebaseTokenManager : IIdTokenSource
             _log?.Invoke($"token refresh connect-failed reason={reason} kind={ex.GetType().Name}");
             throw new TokenUnavailableException("Google token endpoint unavailable: " + ex.Message, ex);
         }
-        catch (OperationCanceledException) when (!cts.Token.IsCancellationRequested)
+        catch (OperationCanceledException) when (cts.Token.IsCancellationRequested)
         {
             _log?.Invoke($"token refresh connect-timeout reason={reason}");
             throw new TokenUnavailableException("Google token endpoint timed out.");
@@ -353,7 +353,7 @@ public sealed class FirebaseTokenManager : IIdTokenSource
             _log?.Invoke($"token refresh http status={(int)response.StatusCode} google={error} reason={reason}");
             // Any 400, or an error that counts as an invalid credential, means the token is
             // refused. These are not retried. Any other status is retried with backoff.
-            if (response.StatusCode == System.Net.HttpStatusCode.BadRequest || HttpClientCloudTransport.IsInvalidCredential(error))
+            if (response.StatusCode == System.Net.HttpStatusCode.BadRequest || CloudApiClient.IsInvalidCredential(error))
             {
                 lock (_gate) _rejectedRefreshToken = refreshToken;
                 _log?.Invoke("refresh token rejected — it belongs to a project that no longer exists; waiting for a new pairing");
