@@ -17,7 +17,7 @@ public static class StagedDocument
         "completed" => job.CloudJobId is null || job.CompletedAt is not { } at
             || now.ToUnixTimeMilliseconds() - at >= (long) PrintedKeep.TotalMilliseconds,
         // Failed and cancelled documents are kept no longer once the cloud knows the job.
-        "failed" or "cancelled" => job.CloudJobId is not null,
+        "failed" or "canceled" => job.CloudJobId is not null,
         _ => false,
     };
 

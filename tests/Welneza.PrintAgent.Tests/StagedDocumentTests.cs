@@ -34,6 +34,11 @@ public class StagedDocumentTests
         StagedDocument.TryDelete(Job("failed", "c1", path: staged), Now);
         Assert.Equal([], Directory.EnumerateFileSystemEntries(root));
 
+        var store = new InMemoryJobStore();
+        var queued = store.Enqueue(new EnqueueJobRequest("p1", Stage(root, "c3", "l3"), CloudJobId: "c3", LeaseId: "l3"));
+        StagedDocument.TryDelete(store.Cancel(queued.Id)!, Now);
+        Assert.Equal([], Directory.EnumerateFileSystemEntries(root));
+
         var elsewhere = Stage(root, "inbox", "other");
         StagedDocument.TryDelete(Job("failed", "c1", path: elsewhere), Now);
         Assert.False(File.Exists(elsewhere));
