@@ -1,6 +1,7 @@
 // Stand-in for Google's secure token endpoint: trades the one refresh token of the settings for an
 // ID token, a JWT carrying shopId, shopUserId, role, iat and exp. Its signature is random bytes:
 // the stand-in knows its tokens by keeping them, not by checking signatures.
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,8 +31,8 @@ public sealed class TokenIssuer(StubSettings settings, TimeProvider time)
             iat = now.ToUnixTimeSeconds(),
             exp = expiresAt.ToUnixTimeSeconds(),
         });
-        var jwt = Base64Url(Encoding.UTF8.GetBytes("""{"alg":"none","typ":"JWT"}""")) + "."
-            + Base64Url(Encoding.UTF8.GetBytes(payload)) + "." + Base64Url(RandomNumberGenerator.GetBytes(16));
+        var jwt = Base64Url.EncodeToString(Encoding.UTF8.GetBytes("""{"alg":"none","typ":"JWT"}""")) + "."
+            + Base64Url.EncodeToString(Encoding.UTF8.GetBytes(payload)) + "." + Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
         var token = new IssuedToken(jwt, settings.ShopId, expiresAt);
         _issued[jwt] = token;
         return token;
@@ -40,8 +41,6 @@ public sealed class TokenIssuer(StubSettings settings, TimeProvider time)
     /// <summary>The token if this stand-in issued it and it has not expired; else null.</summary>
     public IssuedToken? Check(string? idToken) =>
         idToken is not null && _issued.TryGetValue(idToken, out var token) && token.ExpiresAt > time.GetUtcNow() ? token : null;
-
-    private static string Base64Url(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 }
 
 public static class SecureTokenEndpoint
