@@ -204,7 +204,7 @@ public sealed class InMemoryJobStore : IJobStore
             .ToArray();
         JobDto? current = null;
         current = candidates
-            .Where(candidate => candidate.State == JobRunState.Printing.ToString().ToLowerInvariant())
+            .Where(candidate => candidate.State == JobRunState.Printing.ToString().ToLowerInvariant() && candidate.CloudOrderId is not null)
             .OrderByDescending(candidate => candidate.State == JobRunState.Printing.ToString().ToLowerInvariant())
             .ThenByDescending(candidate => candidate.StartedAt)
             .FirstOrDefault();

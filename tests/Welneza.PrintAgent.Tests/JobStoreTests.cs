@@ -31,9 +31,10 @@ public class JobStoreTests
         var newer = Local();
 
         Assert.Equal(older.Id, _store.ClaimNext(null, null)!.Id);
-        _store.Complete(older.Id);
+        // A printing local job is not handed out again, and the queue goes on past it.
         Assert.Equal(newer.Id, _store.ClaimNext(null, null)!.Id);
-        Assert.Null(_store.ClaimNext(null, null)?.CloudJobId);
+        Assert.Null(_store.ClaimNext(null, null));
+        _store.Complete(older.Id);
         _store.Complete(newer.Id);
         Assert.Null(_store.ClaimNext(null, null));
 
