@@ -285,11 +285,11 @@ public sealed class FirebaseTokenManager : IIdTokenSource
             // starts a new refresh instead of joining a finished one.
             if (ReferenceEquals(_inflight, flight)) _inflight = null;
             // A Seed or Clear happened mid-flight, so the result belongs to a replaced token.
-            // Waiters get the current token, or null if it is not usable.
+            // Waiters get the current token, or the refresh's error if it is not usable.
             if (generation != _generation)
             {
-                error = null;
                 result = IsUsable(_current) ? _current : null;
+                error = result is null ? error ?? new TokenUnavailableException("Token replaced during refresh.") : null;
             }
             else if (error is TokenInvalidException)
             {

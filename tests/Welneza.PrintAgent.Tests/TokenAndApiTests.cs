@@ -80,7 +80,7 @@ public class TokenAndApiTests
     }
 
     [Fact]
-    public async Task ASeedDuringARefreshWinsOverItsResult()
+    public async Task ASeedOrClearDuringARefreshWinsOverItsResult()
     {
         var release = new TaskCompletionSource();
         _rig.TokenAnswer = async _ =>
@@ -95,6 +95,13 @@ public class TokenAndApiTests
 
         Assert.Equal(seeded, (await call).IdToken);
         Assert.Equal(seeded, _rig.Tokens.Current!.IdToken);
+
+        // A Clear leaves no usable token: the waiters get an error, never null.
+        release = new TaskCompletionSource();
+        call = _rig.Tokens.GetAsync(true, CancellationToken.None);
+        _rig.Tokens.Clear();
+        release.SetResult();
+        await Assert.ThrowsAsync<TokenUnavailableException>(() => call);
     }
 
     [Fact]
