@@ -142,6 +142,8 @@ public sealed partial class DoorbellClient {
         } catch (OperationCanceledException) {
           // Stopping.
         }
+      } finally {
+        run.Dispose();
       }
     }
 
