@@ -12,7 +12,7 @@ namespace Welneza.PrintAgent.Core.Cloud;
 /// <summary>
 /// The agent's dedicated 24/7 socket: one authenticated SSE stream on
 /// <c>/doorbell/{shopId}.json</c>, kept while there is a signed-in shop.
-/// Intent only (RTDB §7.8): it says "look, the board may have changed"; the
+/// Intent only: it says "look, the board may have changed"; the
 /// state that matters is read with reads. Reconnect with capped backoff + jitter,
 /// fetching a token on every attempt; repeated broken attempts fall back to polling.
 /// </summary>

@@ -35,12 +35,12 @@ public sealed class DoorbellOptions
     public TimeSpan PollTimeout { get; init; } = TimeSpan.FromSeconds(15);
 
     /// <summary>
-    /// A threshold on remaining token lifetime, five minutes by default; the code that reads it
-    /// isn't shown.
+    /// On <c>auth_revoked</c>, a cached token with less life left than this is refreshed before the
+    /// next attempt.
     /// </summary>
     public TimeSpan RevokedRefreshBelow { get; init; } = TimeSpan.FromMinutes(5);
 
-    /// <summary>An `attention` this fresh makes the worker refresh before polling.</summary>
+    /// <summary>On the first evaluation after a start, an announcement at most this old is still published.</summary>
     public TimeSpan FreshAttention { get; init; } = TimeSpan.FromMinutes(2);
 
     /// <summary>Dedupe memory across doorbell/poll/resume triggers.</summary>
