@@ -202,11 +202,9 @@ public sealed class InMemoryJobStore : IJobStore
         var queued = candidates
             .Where(candidate => candidate.State == JobRunState.Queued.ToString().ToLowerInvariant() && candidate.DocumentPath is not null)
             .ToArray();
-        JobDto? current = null;
-        current = candidates
+        JobDto? current = candidates
             .Where(candidate => candidate.State == JobRunState.Printing.ToString().ToLowerInvariant() && candidate.CloudOrderId is not null)
-            .OrderByDescending(candidate => candidate.State == JobRunState.Printing.ToString().ToLowerInvariant())
-            .ThenByDescending(candidate => candidate.StartedAt)
+            .OrderByDescending(candidate => candidate.StartedAt)
             .FirstOrDefault();
         // While a job of a cloud order is printing, nothing else is handed out. The next document
         // of that order is only released after this one leaves the printing state.
