@@ -7,9 +7,9 @@ public sealed class InMemoryJobStore : IJobStore
 {
     private readonly ConcurrentDictionary<string, JobDto> _jobs = new(StringComparer.Ordinal);
 
-    // Prochain instant (ms) auquel un rapport de chaque tâche doit être
-    // (re)tenté. Purement en mémoire : redémarrer l'agent l'efface, le backoff
-    // repart alors de zéro.
+    // The next moment (ms) at which each job's report is to be (re)tried. Memory
+    // only: restarting the agent clears it, and the backoff then starts over from
+    // zero.
     private readonly ConcurrentDictionary<string, long> _reportNextAt = new(StringComparer.Ordinal);
 
     public JobDto Enqueue(EnqueueJobRequest request)
@@ -250,7 +250,7 @@ public sealed class InMemoryJobStore : IJobStore
         return updated;
     }
 
-    /// <summary>Enregistre le nombre de pages imprimées d'une tâche en cours.</summary>
+    /// <summary>Records the number of pages printed of a job that is printing.</summary>
     public JobDto? RecordProgress(string id, int pagesPrinted) =>
         Update(id, job => job.State == JobRunState.Printing.ToString().ToLowerInvariant()
             ? job with { PagesPrinted = Math.Max(job.PagesPrinted, pagesPrinted) }
@@ -286,9 +286,8 @@ public sealed class InMemoryJobStore : IJobStore
     /// </summary>
     public JobDto? Retry(string id) =>
         Update(id, job => job.State == JobRunState.Failed.ToString().ToLowerInvariant()
-            // Seules les tâches locales (sans CloudJobId) ayant un document sont
-            // éligibles ; une tâche d'origine cloud passe par la reprise côté
-            // cloud (lease), pas ici.
+            // Only local jobs (no CloudJobId) that have a document qualify; a job
+            // from the cloud is retried on the cloud side (lease), not here.
             && job.DocumentPath is not null
             && job.CloudJobId is null
             ? job with
