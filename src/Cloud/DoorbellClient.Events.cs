@@ -151,7 +151,7 @@ public sealed partial class DoorbellClient {
 
   /// <summary>Numbers arrive as numbers; the encoder's doubles parse as double or int.</summary>
   private static double? ReadNumber(JsonNode? node) =>
-    node is JsonValue value && value.TryGetValue<double>(out double number) ? number : (double?)null;
+    node is JsonValue value && value.TryGetValue<double>(out double number) ? number : null;
 
   /// <summary>Strings stay strings; scalars stringify (lastOrderNumber is a number).</summary>
   private static string? ReadText(JsonNode? node) {
