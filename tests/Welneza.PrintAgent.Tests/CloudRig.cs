@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -54,8 +55,8 @@ internal sealed class CloudRig : HttpMessageHandler, ISyncTrigger
     public string Jwt(string shopId = "shop1", long lifeSeconds = 3600)
     {
         var iat = Time.GetUtcNow().ToUnixTimeSeconds();
-        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes($$"""{"shopId":"{{shopId}}","iat":{{iat}},"exp":{{iat + lifeSeconds}}}"""));
-        return "e30." + payload.TrimEnd('=').Replace('+', '-').Replace('/', '_') + ".sig";
+        var payload = Base64Url.EncodeToString(Encoding.UTF8.GetBytes($$"""{"shopId":"{{shopId}}","iat":{{iat}},"exp":{{iat + lifeSeconds}}}"""));
+        return "e30." + payload + ".sig";
     }
 
     public static HttpResponseMessage Json(HttpStatusCode status, string body) =>
